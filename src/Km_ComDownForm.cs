@@ -352,6 +352,11 @@ namespace km_updatecom
         //消息处理器
         public void ShowInfo(String msg)
         {
+            if (this.InvokeRequired)    //跨线程访问文本框，同进度条
+            {
+                this.Invoke(new Action<String>(ShowInfo), new object[] { msg });
+                return;
+            }
             textBox1.Text += DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss fff   ") + msg + "\r\n";
             Km_Log.WriteLog(msg, "");
         }

@@ -62,7 +62,7 @@ namespace km_updatecom.Tests
 
         public static void WaitFor(Func<bool> done)
         {
-            for (int i = 0; i < 600 && !done(); i++) Thread.Sleep(100);
+            for (int i = 0; i < 600 && !done(); i++) { Application.DoEvents(); Thread.Sleep(100); } // the form's Invoke runs here
             Assert.True(done(), "timed out");
         }
 
