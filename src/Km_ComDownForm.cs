@@ -98,6 +98,7 @@ namespace km_updatecom
                 Excecute = false;
             });
             a.IsBackground = true;
+            Excecute = true;    //线程启动前即置忙，防止连续点击时重复下载
             a.Start();
         }
 
@@ -115,6 +116,7 @@ namespace km_updatecom
                 Excecute = false;
             });
             a.IsBackground = true;
+            Excecute = true;    //线程启动前即置忙，防止连续点击时重复下载
             a.Start();
           
         }
@@ -156,6 +158,8 @@ namespace km_updatecom
                             bUnZipUpate = true;
                             ShowInfo("  解压完成！");
                         }
+                        //删除已解压的压缩包，以免下次被当作未下载完的文件续传
+                        File.Delete(downFilePath);
                         if (!bUnZipUpate)
                         {
                             break;

@@ -96,12 +96,18 @@ namespace km_updatecom
                     sourceFile = ini.ReadString("UNIONPAY", "union_erpdownurl", "");
                 }
                 if (String.IsNullOrWhiteSpace(sourceFile)) return;
-                if (File.Exists(Km_DownParm.FileName))
-                    File.Delete(Km_DownParm.FileName);
+                if (File.Exists(Km_DownParm.FilePath + "\\" + Km_DownParm.FileName))
+                    File.Delete(Km_DownParm.FilePath + "\\" + Km_DownParm.FileName);
 
                 DirectoryInfo d_file = Directory.CreateDirectory(Km_DownParm.DecomFileDir);
                 if (!d_file.Exists)
                 {
+                    d_file.Create();
+                }
+                else
+                {
+                    //清空上次解压的文件，以免旧文件再次被覆盖到安装目录
+                    d_file.Delete(true);
                     d_file.Create();
                 }
                 d_file = Directory.CreateDirectory(Km_DownParm.DecomFileDir + "bak");
@@ -138,7 +144,17 @@ namespace km_updatecom
                             }
                             if (isbak)
                             {
-                                File.Copy(destFileFrom, destFileTo, true);
+                                try
+                                {
+                                    File.Copy(destFileFrom, destFileTo, true);
+                                }
+                                catch (Exception)
+                                {
+                                    //覆盖失败时把备份的原文件移回
+                                    if (File.Exists(destFileTo2))
+                                        MoveFileEx(destFileTo2, destFileTo, MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
+                                    throw;
+                                }
                             }
                             else
                             {

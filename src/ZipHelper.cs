@@ -7,12 +7,14 @@ namespace km_updatecom
     public static class ZipHelper
     {
         /// <summary>
-        /// 解压zipFile到unzipDir（覆盖），再把解压出的文件覆盖到targetDir；失败时返回false
+        /// 清空unzipDir后把zipFile解压到其中，再把解压出的文件覆盖到targetDir；失败时返回false
         /// </summary>
         public static bool UpFileApi(string zipFile, string unzipDir, string targetDir)
         {
             try
             {
+                if (Directory.Exists(unzipDir))
+                    Directory.Delete(unzipDir, true);
                 using (ZipArchive archive = ZipFile.OpenRead(zipFile))
                 {
                     foreach (ZipArchiveEntry entry in archive.Entries)

@@ -93,7 +93,7 @@ namespace km_updatecom.Tests
             Stand.WaitFor(() => Stand.Read(log).Contains("demotool下载成功"));
             Assert.Equal("new a.txt", File.ReadAllText(Path.Combine(app, "a.txt")));
             Assert.Equal("new b.txt", File.ReadAllText(Path.Combine(app, "b.txt")));
-            Assert.True(File.Exists(Path.Combine(app, "comdown", "demotool.zip")));
+            Assert.False(File.Exists(Path.Combine(app, "comdown", "demotool.zip"))); // else the next run would resume onto it
             Assert.True(File.Exists(Path.Combine(app, "comdown", "demotool", "a.txt")));
             Assert.Contains("1.开始下载......", Stand.Read(log));
         }
