@@ -140,7 +140,7 @@ namespace km_updatecom
             {
                 do
                 {
-                    if (DeownloadFile(Km_DownParm.DownUrl, Km_DownParm.FilePath))
+                    if (DownloadFile(Km_DownParm.DownUrl, Km_DownParm.FilePath))
                     {
                         SetProgressBar(75);
                         ShowInfo("2.正在解压......");
@@ -181,7 +181,7 @@ namespace km_updatecom
             }
         }
         //下载文件
-        private bool DeownloadFile(string sourceFile, string desFile)
+        private bool DownloadFile(string sourceFile, string desFile)
         {
             bool flag = false;
             long SPosition = 0;
