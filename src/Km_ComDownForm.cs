@@ -413,7 +413,7 @@ namespace km_updatecom
             return false;
         }
 
-        private void Km_ZTDownForm_FormClosed(object sender, FormClosedEventArgs e)
+        private void Km_ComDownForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             Application.Exit();
         }
@@ -543,7 +543,7 @@ namespace km_updatecom
             this.Name = "Km_ComDownForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "通用工具下载";
-            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Km_ZTDownForm_FormClosed);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Km_ComDownForm_FormClosed);
             this.groupBox1.ResumeLayout(false);
             this.groupBox1.PerformLayout();
             this.groupBox2.ResumeLayout(false);
