@@ -9,10 +9,10 @@ namespace km_updatecom
     {
         public string ResultCode { get; set; }
         public string ResultMsg { get; set; }
-        public List<FilePoduct> file { get; set; }
+        public List<FileProduct> file { get; set; }
     }
 
-    public class FilePoduct
+    public class FileProduct
     {
         public string file_url { get; set; }
         public string Version_no { get; set; }

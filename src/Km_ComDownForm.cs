@@ -376,16 +376,16 @@ namespace km_updatecom
             }
             else 
             {
-                Filestr lists = JsonConvert.DeserializeObject<Filestr>(result);
-                if (lists != null && lists.ResultCode == "1")
+                Filestr updateInfo = JsonConvert.DeserializeObject<Filestr>(result);
+                if (updateInfo != null && updateInfo.ResultCode == "1")
                 {
 
-                    if (lists != null && lists.file.Count() > 0)
+                    if (updateInfo != null && updateInfo.file.Count() > 0)
                     {
-                        foreach (FilePoduct listss in lists.file)
+                        foreach (FileProduct product in updateInfo.file)
                         {
-                            Km_DownParm.DownUrl = listss.file_url;
-                            Km_DownParm.UpdateVersion = listss.Version_no;
+                            Km_DownParm.DownUrl = product.file_url;
+                            Km_DownParm.UpdateVersion = product.Version_no;
 
                         }
                     }
@@ -404,7 +404,7 @@ namespace km_updatecom
                 }
                 else
                 {
-                    ShowInfo("获取" + Km_DownParm.ToolName + ":" + (lists != null ? lists.ResultMsg : ""));
+                    ShowInfo("获取" + Km_DownParm.ToolName + ":" + (updateInfo != null ? updateInfo.ResultMsg : ""));
                     return false;
                 }
 
