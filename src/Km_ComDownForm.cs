@@ -49,7 +49,7 @@ namespace km_updatecom
             //写入日志
             Km_Log.WriteLog((e.ExceptionObject as Exception).Message, "");
         }
-        bool Excecute = false;
+        bool Executing = false;
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Button button6;
         private System.Windows.Forms.GroupBox groupBox1;
@@ -85,38 +85,38 @@ namespace km_updatecom
             {
                 c_file.Create();
             }
-            if (Excecute)
+            if (Executing)
             {
                 MessageBox.Show("正在执行中请稍后！", "提示信息");
                 return;
             }
             Thread a = new Thread(delegate ()
             {
-                Excecute = true;
+                Executing = true;
                 //自动下载
                 AutoDown();
-                Excecute = false;
+                Executing = false;
             });
             a.IsBackground = true;
-            Excecute = true;    //线程启动前即置忙，防止连续点击时重复下载
+            Executing = true;    //线程启动前即置忙，防止连续点击时重复下载
             a.Start();
         }
 
         private void button6_Click(object sender, EventArgs e)
         {
-            if (Excecute)
+            if (Executing)
             {
                 MessageBox.Show("正在执行中请稍后！", "提示信息");
                 return;
             }
             Thread a = new Thread(delegate ()
             {
-                Excecute = true;
+                Executing = true;
                 AutoDown();
-                Excecute = false;
+                Executing = false;
             });
             a.IsBackground = true;
-            Excecute = true;    //线程启动前即置忙，防止连续点击时重复下载
+            Executing = true;    //线程启动前即置忙，防止连续点击时重复下载
             a.Start();
           
         }
