@@ -256,8 +256,8 @@ namespace km_updatecom
                     SPosition = 0;
                 }
                 HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(sourceFile);
-                Uri Urll = new Uri(sourceFile);
-                if (Urll.AbsoluteUri.StartsWith("https", StringComparison.OrdinalIgnoreCase))
+                Uri uri = new Uri(sourceFile);
+                if (uri.AbsoluteUri.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 { ServicePointManager.ServerCertificateValidationCallback = CheckValidationResult; }
                 httpRequest.ProtocolVersion = HttpVersion.Version11;      //  默认HTTP1.0 改为1.1
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
@@ -266,7 +266,7 @@ namespace km_updatecom
                 byte[] btArray = new byte[512];//每次拷贝512字节
                 int contentSize = 0;
                 contentSize = ns.Read(btArray, 0, 512);
-                long currPostion = SPosition;
+                long currPosition = SPosition;
 
                 while (contentSize > 0)
                 {
@@ -276,19 +276,19 @@ namespace km_updatecom
                         return false;
                     }
 
-                    currPostion += contentSize;
-                    if (Convert.ToInt32((100 * Math.Round((currPostion * 1.0) / (FileLength * 1.0), 2))) == 100)
+                    currPosition += contentSize;
+                    if (Convert.ToInt32((100 * Math.Round((currPosition * 1.0) / (FileLength * 1.0), 2))) == 100)
                     {
                         SetProgressBar(98);
                     }
                     else
                     {
-                        if (Convert.ToInt32((100 * Math.Round((currPostion * 1.0) / (FileLength * 1.0), 2))) > 100)
+                        if (Convert.ToInt32((100 * Math.Round((currPosition * 1.0) / (FileLength * 1.0), 2))) > 100)
                         {
                             SetProgressBar(100);
                         }
                         else {
-                            SetProgressBar(Convert.ToInt32((100 * Math.Round((currPostion * 1.0) / (FileLength * 1.0), 2))));
+                            SetProgressBar(Convert.ToInt32((100 * Math.Round((currPosition * 1.0) / (FileLength * 1.0), 2))));
                         }
                     }
                     fs.Write(btArray, 0, contentSize);

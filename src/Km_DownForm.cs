@@ -121,7 +121,7 @@ namespace km_updatecom
                     d_file.Create();
                 }
                 //查询是否用本地更新
-                string loaclCtrl = ini.ReadString("UNIONPAY", "union_ctrl", "false");
+                string localCtrl = ini.ReadString("UNIONPAY", "union_ctrl", "false");
                 int ret = Download(sourceFile, Km_DownParm.FilePath + "\\" + Km_DownParm.FileName);
                 if (ret == 0)
                 {
@@ -181,7 +181,7 @@ namespace km_updatecom
                         }
                         else
                         {
-                            if (loaclCtrl == "true")
+                            if (localCtrl == "true")
                             {
                                 if (Km_DownParm.OperType == "unionUpdate")
                                 {
@@ -192,7 +192,7 @@ namespace km_updatecom
                     }
                     else
                     {
-                        if (loaclCtrl=="true")
+                        if (localCtrl=="true")
                         {
                             if (Km_DownParm.OperType == "unionUpdate")
                             {
@@ -205,7 +205,7 @@ namespace km_updatecom
                 }
                 else
                 {
-                    if (loaclCtrl == "true")
+                    if (localCtrl == "true")
                     {
                         if (Km_DownParm.OperType == "unionUpdate")
                         {
