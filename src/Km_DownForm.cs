@@ -134,13 +134,13 @@ namespace km_updatecom
                         {
                             string filename = file.Name;
                             string destFileTo= Km_DownParm.CopyFilePath + "\\" + filename;
-                            string destFileTo2 = Km_DownParm.DecomFileDir + "bak\\" + filename;
+                            string destFileBak = Km_DownParm.DecomFileDir + "bak\\" + filename;
                             string destFileFrom = Km_DownParm.DecomFileDir + "\\" + filename;
 
                             bool isbak= true;
                             if (File.Exists(destFileTo))
                             {
-                                isbak = MoveFileEx(destFileTo, destFileTo2, MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
+                                isbak = MoveFileEx(destFileTo, destFileBak, MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
                             }
                             if (isbak)
                             {
@@ -151,8 +151,8 @@ namespace km_updatecom
                                 catch (Exception)
                                 {
                                     //覆盖失败时把备份的原文件移回
-                                    if (File.Exists(destFileTo2))
-                                        MoveFileEx(destFileTo2, destFileTo, MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
+                                    if (File.Exists(destFileBak))
+                                        MoveFileEx(destFileBak, destFileTo, MoveFileFlags.MOVEFILE_REPLACE_EXISTING);
                                     throw;
                                 }
                             }
