@@ -90,16 +90,16 @@ namespace km_updatecom
                 MessageBox.Show("正在执行中请稍后！", "提示信息");
                 return;
             }
-            Thread a = new Thread(delegate ()
+            Thread downThread = new Thread(delegate ()
             {
                 Executing = true;
                 //自动下载
                 AutoDown();
                 Executing = false;
             });
-            a.IsBackground = true;
+            downThread.IsBackground = true;
             Executing = true;    //线程启动前即置忙，防止连续点击时重复下载
-            a.Start();
+            downThread.Start();
         }
 
         private void button6_Click(object sender, EventArgs e)
@@ -109,15 +109,15 @@ namespace km_updatecom
                 MessageBox.Show("正在执行中请稍后！", "提示信息");
                 return;
             }
-            Thread a = new Thread(delegate ()
+            Thread downThread = new Thread(delegate ()
             {
                 Executing = true;
                 AutoDown();
                 Executing = false;
             });
-            a.IsBackground = true;
+            downThread.IsBackground = true;
             Executing = true;    //线程启动前即置忙，防止连续点击时重复下载
-            a.Start();
+            downThread.Start();
           
         }
 
