@@ -33,7 +33,7 @@ namespace km_updatecom
             }
             else
             {
-                this.progressBar1.Value = Convert.ToInt32(ipos);
+                this.progressBar1.Value = ipos;
             }
         }
 
@@ -264,8 +264,7 @@ namespace km_updatecom
                 httpRequest.AddRange("bytes", SPosition, FileLength);//设置HTTP下载起始位置和结束位置
                 ns = httpRequest.GetResponse().GetResponseStream();
                 byte[] btArray = new byte[512];//每次拷贝512字节
-                int contentSize = 0;
-                contentSize = ns.Read(btArray, 0, 512);
+                int contentSize = ns.Read(btArray, 0, btArray.Length);
                 long currPosition = SPosition;
 
                 while (contentSize > 0)
@@ -292,7 +291,7 @@ namespace km_updatecom
                         }
                     }
                     fs.Write(btArray, 0, contentSize);
-                    contentSize = ns.Read(btArray, 0, 512);
+                    contentSize = ns.Read(btArray, 0, btArray.Length);
                 }
                 SetProgressBar(100);
                 ShowInfo("  下载完成！");
@@ -419,7 +418,7 @@ namespace km_updatecom
         }
         public static int RunExeByProcess(string exePath, string argument = "", string windowstyle = "")
         {
-            System.Diagnostics.Process process = new System.Diagnostics.Process(); //创建进程对象
+            Process process = new Process(); //创建进程对象
             process.StartInfo.FileName = exePath;
             process.StartInfo.Arguments = argument;        //这里是参数 
             process.StartInfo.UseShellExecute = false;
