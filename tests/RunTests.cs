@@ -77,11 +77,11 @@ namespace km_updatecom.Tests
         }
     }
 
-    public class JobTests : IClassFixture<Stand>
+    public class RunTests : IClassFixture<Stand>
     {
         private readonly Stand stand;
 
-        public JobTests(Stand stand) { this.stand = stand; }
+        public RunTests(Stand stand) { this.stand = stand; }
 
         [Fact]
         public void ToolDownload_AsksForOperType_InstallsToolName_AndLogsTheRun()
