@@ -133,7 +133,7 @@ namespace km_updatecom
             String downFilePath = Km_DownParm.FilePath + "\\" + Km_DownParm.FileName;
      
             int Iretry = 0;
-            Boolean bUnZipUpate = false;
+            Boolean bUnZipUpdate = false;
             //获取下载包的网络地址
             GetUpdateInfo();
             if (Km_DownParm.DownUrl != "")
@@ -149,18 +149,18 @@ namespace km_updatecom
                         ShowInfo("  覆盖路径：" + rootPath);
                         if (!ZipHelper.UpFileApi(downFilePath, decomFilePath, rootPath))
                         {
-                            bUnZipUpate = false;
+                            bUnZipUpdate = false;
                             ShowInfo("  解压覆盖失败！请检查ERP程序或工具都是否已有退出！");
 
                         }
                         else
                         {
-                            bUnZipUpate = true;
+                            bUnZipUpdate = true;
                             ShowInfo("  解压完成！");
                         }
                         //删除已解压的压缩包，以免下次被当作未下载完的文件续传
                         File.Delete(downFilePath);
-                        if (!bUnZipUpate)
+                        if (!bUnZipUpdate)
                         {
                             break;
                         }
